@@ -123,10 +123,11 @@ namespace Worker_Process_String {
             }
 
             //
-            // Add MEX endpoint
+            // Add MEX endpoint on the service's binding, so that both endpoints share one
+            // listener on the port
             //
             serviceHost.AddServiceEndpoint(ServiceMetadataBehavior.MexContractName,
-                MetadataExchangeBindings.CreateMexTcpBinding(),
+                tcpBinding,
                 String.Format("net.tcp://{0}/StringReverserService/mex", externalEndPoint.IPEndpoint)
                 );
 
