@@ -141,13 +141,14 @@ namespace Worker_Process_String {
 
                 Trace.TraceInformation("String reversal servicehost started.");
             } catch (Exception ex) {
-                // The failure is only traced. Execution falls through to the keep-alive loop, so
-                // the instance stays running without a listening service.
+                // The failure is traced and rethrown, so Run exits and the instance is recycled
+                // instead of staying up without a listening service.
                 Trace.TraceError("Could not start string reverser servicehost. {0}", ex.Message);
+                throw;
             }
 
             // Run must not return, because the role instance is recycled when Run exits; this loop
-            // keeps the host alive even if Open failed, and it logs a heartbeat about every 500
+            // keeps the host alive once Open has succeeded, and it logs a heartbeat about every 500
             // seconds.
             while (true) {
                 Thread.Sleep(500000);
@@ -179,7 +180,7 @@ namespace Worker_Process_String {
             // Add MEX endpoint
             //
             serviceHost.AddServiceEndpoint(ServiceMetadataBehavior.MexContractName,
-                MetadataExchangeBindings.CreateMexTcpBinding(),
+                tcpBinding,
                 String.Format("net.tcp://{0}/StringReverserService/mex", externalEndPoint.IPEndpoint)
                 );
 
@@ -194,6 +195,7 @@ namespace Worker_Process_String {
                 Trace.TraceInformation("String reversal internal servicehost started.");
             } catch (Exception ex) {
                 Trace.TraceError("Could not start string reverser internal servicehost. {0}", ex.Message);
+                throw;
             }
 
             while (true) {

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
@@ -5,6 +6,7 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.WindowsAzure;
 using StringReversalLibrary.Contract;
 using Worker_Process_String;
@@ -55,6 +57,13 @@ namespace Tests {
             Assert.Equal("c b a", service.ReverseString("a b c"));
             Assert.Equal("", service.ReverseString(""));
             factory.Close();
+        }
+
+        [Fact]
+        public void RunEndsWhenTheServiceCannotListen() {
+            // The fixture's role already holds the endpoint's port, so this Open fails.
+            Task run = Task.Run(() => new WorkerRole().Run());
+            Assert.ThrowsAny<Exception>(() => run.Wait(30000));
         }
 
         [Fact]
