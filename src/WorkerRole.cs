@@ -166,9 +166,9 @@ namespace Worker_Process_String {
             NetTcpBinding tcpBinding = new NetTcpBinding(SecurityMode.None);
             // This reads the "StringReverser_Internal" endpoint. The MEX address below still uses
             // the StringReverserService path.
-            RoleInstanceEndpoint externalEndPoint = RoleEnvironment.CurrentRoleInstance.InstanceEndpoints["StringReverser_Internal"];
+            RoleInstanceEndpoint internalEndPoint = RoleEnvironment.CurrentRoleInstance.InstanceEndpoints["StringReverser_Internal"];
 
-            serviceHost.AddServiceEndpoint(typeof(IReverseString), tcpBinding, String.Format("net.tcp://{0}/StringReverser_Internal", externalEndPoint.IPEndpoint));
+            serviceHost.AddServiceEndpoint(typeof(IReverseString), tcpBinding, String.Format("net.tcp://{0}/StringReverser_Internal", internalEndPoint.IPEndpoint));
 
             ServiceMetadataBehavior behavior = serviceHost.Description.Behaviors.Find<ServiceMetadataBehavior>();
             if (behavior == null) {
@@ -181,10 +181,10 @@ namespace Worker_Process_String {
             //
             serviceHost.AddServiceEndpoint(ServiceMetadataBehavior.MexContractName,
                 tcpBinding,
-                String.Format("net.tcp://{0}/StringReverserService/mex", externalEndPoint.IPEndpoint)
+                String.Format("net.tcp://{0}/StringReverserService/mex", internalEndPoint.IPEndpoint)
                 );
 
-            Trace.TraceInformation(String.Format("Now listening on: net.tcp://{0}/StringReverser_Internal", externalEndPoint.IPEndpoint));
+            Trace.TraceInformation(String.Format("Now listening on: net.tcp://{0}/StringReverser_Internal", internalEndPoint.IPEndpoint));
 
             //
             // Open the Service Host to start listening...
